@@ -12,7 +12,7 @@ namespace System.Management.Automation
     {
         internal class Token
         {
-            internal string Text;           // a parameter's or a variable's name, or a bare word
+            internal string Text;           // a parameter's or a variable's name
             internal object Value;
             internal bool IsParameter;
             internal bool IsBound;          // -Name:value
@@ -208,7 +208,7 @@ namespace System.Management.Automation
             {
                 int iNumber;
                 bool bNumber = int.TryParse(strWord, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out iNumber);
-                return new Token { Text = strWord, Value = bNumber ? (object)iNumber : strWord };
+                return new Token { Value = bNumber ? (object)iNumber : strWord };
             }
 
             string strName = strWord.Substring(1);

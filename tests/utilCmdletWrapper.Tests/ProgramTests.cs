@@ -74,7 +74,7 @@ namespace AlmeZo.SMEX.Utilities.Tests
         /// no transport folder.
         /// </summary>
         [Theory]
-        [InlineData(@"PickupDirectoryPath='P\Other' ConnectivityLogPath='A\logs\connectivity\B\Logs\Connectivity' RoutingTableLogPath='C\Logs\Routing'", @"A\logs\connectivity\B\Pickup|")]
+        [InlineData(@"PickupDirectoryPath='P\Other' ConnectivityLogPath='A\Logs\Connectivity\B\logs\connectivity' RoutingTableLogPath='C\Logs\Routing'", @"A\Logs\Connectivity\B\Pickup|")]
         [InlineData(@"PickupDirectoryPath='P'", "P/Pickup|")]
         [InlineData(null, "")]
         public void TransportFolders_ComeFromTheFirstPropertyWithItsSuffix(string strTransport, string strFirstFolder)
