@@ -149,7 +149,10 @@ namespace System.Management.Automation
         {
             List<string> names = new List<string>();
             foreach (object argument in arguments)
-                names.AddRange(Convert.ToString(argument, CultureInfo.InvariantCulture).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
+            {
+                foreach (string strName in Convert.ToString(argument, CultureInfo.InvariantCulture).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                    names.Add(strName.Trim());
+            }
 
             Collection<PSObject> output = new Collection<PSObject>();
             foreach (PSObject obj in input)
@@ -157,8 +160,8 @@ namespace System.Management.Automation
                 PSObject selected = new PSObject();
                 foreach (string strName in names)
                 {
-                    PSPropertyInfo info = obj.Properties[strName.Trim()];
-                    selected.Properties.Add(info != null ? info.Name : strName.Trim(), info != null ? info.Value : null);
+                    PSPropertyInfo info = obj.Properties[strName];
+                    selected.Properties.Add(info != null ? info.Name : strName, info != null ? info.Value : null);
                 }
                 output.Add(selected);
             }
@@ -212,8 +215,9 @@ namespace System.Management.Automation
             }
 
             string strName = strWord.Substring(1);
-            if (strName.Equals("true", StringComparison.OrdinalIgnoreCase) || strName.Equals("false", StringComparison.OrdinalIgnoreCase))
-                return new Token { Value = strName.Equals("true", StringComparison.OrdinalIgnoreCase) };
+            bool bValue;
+            if (bool.TryParse(strName, out bValue))
+                return new Token { Value = bValue };
 
             object value;
             variables.TryGetValue(strName, out value);
