@@ -26,6 +26,11 @@ namespace System.Management.Automation
             bool bMailbox = strKind.Equals("Mailbox", StringComparison.OrdinalIgnoreCase);
             CommandText.Parameter identity = command.Find("Identity");
             Collection<PSObject> results = new Collection<PSObject>();
+            foreach (CommandText.Parameter parameter in new[] { identity, command.Find("Name") })
+            {
+                if (parameter != null && ToText(parameter.Value) == "")
+                    throw new InvalidOperationException("Cannot bind argument to parameter '" + parameter.Name + "' because it is an empty string.");
+            }
 
             if (strVerb == "get")
             {
@@ -60,14 +65,17 @@ namespace System.Management.Automation
             }
             else if (strVerb == "new" || strVerb == "install" || strVerb == "add" || (strVerb == "enable" && bMailbox))
             {
-                // Enable-Mailbox gives an existing user a mailbox; New-Mailbox creates the user too.
+                // Enable-Mailbox gives an existing user a mailbox; New-Mailbox creates the user too;
+                // Add-MailboxPermission needs an existing mailbox.
                 CommandText.Parameter name = identity ?? command.Find("Name");
                 if (name == null)
                     throw new InvalidOperationException("Cannot process " + command.Name + ": -Identity or -Name is missing.");
                 string strIdentity = ToText(name.Value);
                 if (strVerb == "enable")
                     Require(org, "User", identity);
-                else if (strVerb != "add" && Objects(org, strKind).Any(o => IsIdentity(o, strIdentity)))
+                else if (strVerb == "add")
+                    Require(org, "Mailbox", identity);
+                else if (Objects(org, strKind).Any(o => IsIdentity(o, strIdentity)))
                     throw new InvalidOperationException("The " + strKind + " '" + strIdentity + "' already exists.");
 
                 org.Root.Add(NewObject(strKind, strIdentity, command.Parameters));

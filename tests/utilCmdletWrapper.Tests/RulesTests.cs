@@ -88,6 +88,8 @@ namespace AlmeZo.SMEX.Utilities.Tests
                 Assert.False(setup.EnableTransportAgent("None"));
                 Assert.True(setup.InstallTransportAgent("Agent", "Factory", "Agent.dll"));
                 Assert.False(setup.InstallTransportAgent("Agent", "Factory", "Agent.dll"));
+                Assert.False(setup.InstallTransportAgent("", "Factory", "Agent.dll"));
+                Assert.Null(Org.Find("TransportAgent", ""));
                 Assert.False(setup.DeleteEUQMailbox("None"));
                 Assert.False(setup.CreateEUQMailboxEx("EUQ", "contoso.com", "Users", "EX09"));
                 string strDatabase;
@@ -97,6 +99,11 @@ namespace AlmeZo.SMEX.Utilities.Tests
                 Assert.Equal("", setup.GetClusterType("Get-MailboxServer -Identity EX09", "ClusteredStorageType"));
                 Assert.False(setup.AddPermissionToEUQMailbox("EUQ", "SYSTEM"));
                 Assert.False(setup.ExecutePSCommand("Unknown-Command"));
+            }
+            using (Session session = Session.SetupAction(true, ""))
+            {
+                Assert.False(session.Setup.AddPermissionToEUQMailbox("EUQ", "SYSTEM"));
+                Assert.Null(Org.Find("MailboxPermission", "EUQ"));
             }
         }
 
