@@ -66,6 +66,8 @@ namespace AlmeZo.SMEX.Utilities
                             m_iExchVersion = eExchVersion.MSFT_EXCH_2010;
                         else
                             m_iExchVersion = eExchVersion.MSFT_EXCH_2007;
+                        if (regKey != null)
+                            regKey.Close();
 
                         if (m_iExchVersion == eExchVersion.MSFT_EXCH_2010)
                             info = runspaceConfiguration.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.E2010", out snapInException);
@@ -226,7 +228,8 @@ namespace AlmeZo.SMEX.Utilities
 
                     string strMachineName = System.Environment.MachineName;
                     CmdletWrapper wrapper = new CmdletWrapper();
-                    wrapper.Init();
+                    if (wrapper.Init() == false)
+                        return;
 
                     switch (m_iExchVersion)
                     {
@@ -250,8 +253,7 @@ namespace AlmeZo.SMEX.Utilities
                                     }
 
                                     // The StorageGroup and StoreDB objects are reused across
-                                    // iterations, so a failed Open can leave the previous group or
-                                    // database data in place.
+                                    // iterations; each Open drops the previous group or database.
                                     sg.Open(strMachineName, strItem);
 
                                     if (sg.IsRecoveryStorageGroup() == true)

@@ -75,6 +75,8 @@ namespace AlmeZo.SMEX.Utilities
             // Exchange2007, and Exchange2003 is never returned.
             Microsoft.Win32.RegistryKey lmKey = Microsoft.Win32.Registry.LocalMachine;
             Microsoft.Win32.RegistryKey srKey = lmKey.OpenSubKey(@"SOFTWARE\Microsoft\ExchangeServer\v14");
+            if (srKey != null)
+                srKey.Close();
 
             return (srKey != null) ? ExchangeVersion.Exchange2010 : ExchangeVersion.Exchange2007;
         }
@@ -101,6 +103,7 @@ namespace AlmeZo.SMEX.Utilities
             // The name is stored even when the lookup fails, so GetName still returns it after a
             // false result.
             m_strExServerName = strExServerName;
+            m_exServer = null;
 
             try
             {
@@ -232,9 +235,8 @@ namespace AlmeZo.SMEX.Utilities
 
             if (null != m_exServer)
             {
-                // No space is added before -Filter, so the closing quote runs directly into the
-                // parameter name; count is formatted with the current culture.
-                result = CmdletWrapper.GetAllObjectsName("Get-Queue -Server \"" + PSArgument.Escape(m_strExServerName) + "\"" + "-Filter {MessageCount -gt " + count + "}", "Identity");
+                // count is formatted with the current culture.
+                result = CmdletWrapper.GetAllObjectsName("Get-Queue -Server \"" + PSArgument.Escape(m_strExServerName) + "\"" + " -Filter {MessageCount -gt " + count + "}", "Identity");
             }
 
             return result;

@@ -19,6 +19,7 @@ namespace AlmeZo.SMEX.Utilities
         public bool Open(string strIdentity)
         {
             m_strIdentity = strIdentity;
+            m_Queue = null;
 
             try
             {

@@ -22,6 +22,7 @@ namespace AlmeZo.SMEX.Utilities
         {
             m_strExServerName = strExServerName;
             m_strSGName = strSGName;
+            m_StorageGroup = null;
 
             try
             {

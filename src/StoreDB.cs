@@ -21,7 +21,7 @@ namespace AlmeZo.SMEX.Utilities
 
         /// <summary>
         /// Returns false for any other StoreDBType before running a cmdlet. Only the first result
-        /// object is kept; an empty result leaves m_StoreDB as it was, so a reused instance can
+        /// object is kept; an empty result leaves m_StoreDB null, so a reused instance does not
         /// report the previous database.
         /// </summary>
         public bool Open(StoreDBType dbType, string strExServerName, string strSGName, string strDBName)
@@ -30,6 +30,7 @@ namespace AlmeZo.SMEX.Utilities
             m_strExServerName = strExServerName;
             m_strSGName = strSGName;
             m_strDBName = strDBName;
+            m_StoreDB = null;
             string sType = "";
             
             if (dbType == StoreDBType.Mailbox)
@@ -89,6 +90,7 @@ namespace AlmeZo.SMEX.Utilities
             else
                 return false;
 
+            m_StoreDB = null;
             try
             {
                 ICollection<PSObject> objects;

@@ -24,6 +24,7 @@ namespace AlmeZo.SMEX.Utilities
         public bool Open(string strServerName)
         {
             m_strServerName = strServerName;
+            m_TransportServer = null;
 
             try
             {

@@ -34,6 +34,8 @@ namespace AlmeZo.SMEX.Utilities.Tests
                 Assert.Equal("PF1;", exch.GetPublicFolderDBs());
                 Assert.Equal(@"EX01\Submission;EX01\3;", exch.GetQueues());
                 Assert.Equal(@"EX01\3;", exch.GetQueuesByGTCount(5));
+                Assert.False(exch.Open("EX09"));
+                Assert.Equal(ServerRoleBitValues.NoRole, exch.GetServerRole());
             }
         }
 
@@ -50,6 +52,8 @@ namespace AlmeZo.SMEX.Utilities.Tests
                 Assert.Equal("PF1;", sg.GetPublicFolderDBs());
                 Assert.True(sg.Open("EX01", "RSG"));
                 Assert.True(sg.IsRecoveryStorageGroup());
+                Assert.False(sg.Open("EX01", "SG9"));
+                Assert.False(sg.IsRecoveryStorageGroup());
 
                 StoreDB db = new StoreDB();
                 Assert.True(db.Open(StoreDBType.Mailbox, "EX01", "SG1", "DB1"));
@@ -57,6 +61,8 @@ namespace AlmeZo.SMEX.Utilities.Tests
                 Assert.Equal("DB1.stm", db.GetStmFilePath());
                 Assert.Equal(StoreDBStatus.Mounting, db.GetStatus());
                 Assert.Equal(StoreDBCopyStatus.Mounted, db.GetCopyStatus());
+                Assert.False(db.Open(StoreDBType.Mailbox, "EX01", "SG1", "DB9"));
+                Assert.Equal("", db.GetEdbFilePath());
                 Assert.True(db.Open(StoreDBType.PublicFolder, "EX01", "SG1", "PF1"));
                 Assert.Equal(StoreDBStatus.Dismounting, db.GetStatus());
 
@@ -64,6 +70,8 @@ namespace AlmeZo.SMEX.Utilities.Tests
                 Assert.True(byGuid.OpenByGUID(StoreDBType.Mailbox, "g1"));
                 Assert.Equal("DB1", byGuid.GetName());
                 Assert.Equal("g1", byGuid.GetGUID());
+                Assert.False(byGuid.OpenByGUID(StoreDBType.Mailbox, "g9"));
+                Assert.Equal("", byGuid.GetName());
             }
         }
 
@@ -95,6 +103,8 @@ namespace AlmeZo.SMEX.Utilities.Tests
                 Queue queue = new Queue();
                 Assert.True(queue.Open(@"EX01\3"));
                 Assert.Equal(7, queue.GetMessageCount());
+                Assert.False(queue.Open(@"EX01\9"));
+                Assert.Equal(0, queue.GetMessageCount());
 
                 TransportServer transport = new TransportServer();
                 Assert.True(transport.Open("EX01"));
