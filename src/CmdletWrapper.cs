@@ -424,17 +424,15 @@ namespace AlmeZo.SMEX.Utilities
                     {
                         if (SubKey != null)
                         {
-                            string SGaccountname = "";
-                            string DBaccountname = "";
-                            SGaccountname = (string)SubKey.GetValue(SGregName, "");
+                            string SGregValue = (string)SubKey.GetValue(SGregName, "");
                             // New paths come first, then the stored value, so RemoveDuplicates
                             // keeps the new paths in front and the stored entries are merged
                             // rather than lost.
-                            strTransactionLogFilePath.Append(SGaccountname);
+                            strTransactionLogFilePath.Append(SGregValue);
                             string FinalstrTransactionLogFilePath = RemoveDuplicates(strTransactionLogFilePath.ToString());
 
-                            DBaccountname = (string)SubKey.GetValue(DBregName, "");                    
-                            strDB = strDB + DBaccountname;
+                            string DBregValue = (string)SubKey.GetValue(DBregName, "");                    
+                            strDB = strDB + DBregValue;
                             strDB = RemoveDuplicates(strDB);
                             utilDebug.LogMsg("Final strTransactionLogFilePath: " + FinalstrTransactionLogFilePath, "utilCmdletWrapper.cs");
                             utilDebug.LogMsg("Final strDB: " + strDB, "utilCmdletWrapper.cs");

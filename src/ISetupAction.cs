@@ -15,7 +15,7 @@ namespace AlmeZo.SMEX.Utilities
 		bool DisableTransportAgent(string strAgentID); 
 		bool SetTransportAgentPriority(string strAgentID, int iPriority);
 		
-		bool CreateEUQMailbox(string strReportMailboxName, string srExchangeDomain, string strOrganizationalUnit);	
+		bool CreateEUQMailbox(string strReportMailboxName, string strExchangeDomain, string strOrganizationalUnit);	
 		bool DeleteEUQMailbox(string strReportMailboxName);
 		bool IsAccountHasExchangeAdminPrivilege(string strAccount);
 

@@ -361,7 +361,7 @@ namespace AlmeZo.SMEX.Utilities
         /// </summary>
         public bool IsAccountHasExchangeAdminPrivilege(string strAccount)
         {
-            bool bExisted = false;
+            bool bHasPrivilege = false;
             utilDebug.LogFuncCallIn("SetupActionImp::IsAccountHasExchangeAdminPrivilege", "SetupAction.cs");
 
             String strCmdLine = "Get-ExchangeAdministrator -Identity \"" + PSArgument.Escape(strAccount) + "\"";
@@ -376,13 +376,12 @@ namespace AlmeZo.SMEX.Utilities
                 PSObject[] psObjs = new PSObject[results.Count];
                 results.CopyTo(psObjs, 0);
 
-                int psCount = psObjs.Length;
-                for (int kk = 0; kk < psCount; kk++)
+                for (int i = 0; i < psObjs.Length; i++)
                 {
-                    strAdminRole = psObjs[kk].Properties["Role"].Value.ToString();
+                    strAdminRole = psObjs[i].Properties["Role"].Value.ToString();
                     if (strAdminRole == "OrgAdmin")
                     {
-                        bExisted = true;
+                        bHasPrivilege = true;
                     }
                     utilDebug.LogMsg("Got role: " + strAdminRole, "SetupAction.cs");
                 }
@@ -394,7 +393,7 @@ namespace AlmeZo.SMEX.Utilities
 
             utilDebug.LogFuncCallOut("SetupActionImp::IsAccountHasExchangeAdminPrivilege", "SetupAction.cs");
 
-            return bExisted;
+            return bHasPrivilege;
         }
 
         public bool CreateEUQMailboxEx(string strReportMailboxName, string strExchangeDomain, string strOrganizationalUnit, string sServerName)
@@ -691,7 +690,7 @@ namespace AlmeZo.SMEX.Utilities
 
             string strCmdLine = @"Get-Mailbox -Identity ";
             string strPropDatabase = "Database";
-            string strDatbase = "";
+            string strDatabase = "";
             string strCASServer = "";
 
             try
@@ -710,10 +709,10 @@ namespace AlmeZo.SMEX.Utilities
                     results.CopyTo(psObjs, 0);
 
                     utilDebug.LogMsg("Collection number=" + Convert.ToString(results.Count), "SetupAction.cs");
-                    strDatbase = psObjs[0].Properties[strPropDatabase].Value.ToString();
+                    strDatabase = psObjs[0].Properties[strPropDatabase].Value.ToString();
                     
                     strCmdLine =  @"Get-MailboxDatabase -Identity """;
-                    strCmdLine = strCmdLine + PSArgument.Escape(strDatbase);
+                    strCmdLine = strCmdLine + PSArgument.Escape(strDatabase);
                     strCmdLine = strCmdLine + @""" |select RpcClientAccessServer";
                     utilDebug.LogMsg("Execute command: " + strCmdLine, "SetupAction.cs");
 
