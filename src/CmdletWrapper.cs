@@ -61,7 +61,6 @@ namespace AlmeZo.SMEX.Utilities
                         // The presence of the v14 ExchangeServer key selects the 2010 snap-in; its
                         // absence is taken to mean 2007.
                         RegistryKey regKey = registry.OpenSubKey("SOFTWARE\\Microsoft\\ExchangeServer\\v14");
-                        PSSnapInInfo info = null;
                         if (regKey != null)
                             m_iExchVersion = eExchVersion.MSFT_EXCH_2010;
                         else
@@ -70,9 +69,9 @@ namespace AlmeZo.SMEX.Utilities
                             regKey.Close();
 
                         if (m_iExchVersion == eExchVersion.MSFT_EXCH_2010)
-                            info = runspaceConfiguration.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.E2010", out snapInException);
+                            runspaceConfiguration.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.E2010", out snapInException);
                         else
-                            info = runspaceConfiguration.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.Admin", out snapInException);
+                            runspaceConfiguration.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.Admin", out snapInException);
 
                         m_runspace = RunspaceFactory.CreateRunspace(runspaceConfiguration);
                         m_runspace.Open();
@@ -188,7 +187,7 @@ namespace AlmeZo.SMEX.Utilities
         /// </summary>
         static string RemoveDuplicates(string sa)
         {
-            System.Collections.Generic.Dictionary<string, object> dict = new System.Collections.Generic.Dictionary<string, object>();
+            Dictionary<string, object> dict = new Dictionary<string, object>();
             string[] words = sa.Split('|');
             for (int i = 0; i < words.Length; i++)
             {

@@ -248,12 +248,9 @@ namespace AlmeZo.SMEX.Utilities
         /// <returns>the mailbox databases of this exchange server</returns>
         public string GetMailboxDBs()
         {
-            string result = "";
-
             // Unlike the other queries, this one does not check whether Open succeeded, so it also
             // runs with a null or unopened server name.
-            result = CmdletWrapper.GetAllObjectsName("Get-MailboxDatabase -Server \"" + PSArgument.Escape(m_strExServerName) + "\"", "Name");
-            return result;
+            return CmdletWrapper.GetAllObjectsName("Get-MailboxDatabase -Server \"" + PSArgument.Escape(m_strExServerName) + "\"", "Name");
         }
 
         /// <summary>
@@ -262,11 +259,7 @@ namespace AlmeZo.SMEX.Utilities
         /// <returns>the public folder databases of this exchange server</returns>
         public string GetPublicFolderDBs()
         {
-            string result = "";
-
-            result = CmdletWrapper.GetAllObjectsName("Get-PublicFolderDatabase -Server \"" + PSArgument.Escape(m_strExServerName) + "\"", "Name");
-
-            return result;
+            return CmdletWrapper.GetAllObjectsName("Get-PublicFolderDatabase -Server \"" + PSArgument.Escape(m_strExServerName) + "\"", "Name");
         }
 
         #endregion

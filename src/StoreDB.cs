@@ -93,8 +93,7 @@ namespace AlmeZo.SMEX.Utilities
             m_StoreDB = null;
             try
             {
-                ICollection<PSObject> objects;
-                objects = CmdletWrapper.Invoke(sType + " -Identity \"" + CmdletWrapper.EscapeArgument(strGUID) + "\" -status");
+                ICollection<PSObject> objects = CmdletWrapper.Invoke(sType + " -Identity \"" + CmdletWrapper.EscapeArgument(strGUID) + "\" -status");
                 foreach (PSObject obj in objects)
                 {
                     m_StoreDB = obj;
@@ -170,11 +169,9 @@ namespace AlmeZo.SMEX.Utilities
             {
                 try
                 {
-                    string strCmdlet;
-                    strCmdlet = "Get-MailboxDatabaseCopyStatus -identity \"" + CmdletWrapper.EscapeArgument(m_strDBName) + "\\" + CmdletWrapper.EscapeArgument(m_strExServerName) + "\"";
+                    string strCmdlet = "Get-MailboxDatabaseCopyStatus -identity \"" + CmdletWrapper.EscapeArgument(m_strDBName) + "\\" + CmdletWrapper.EscapeArgument(m_strExServerName) + "\"";
                     utilDebug.LogMsg(strCmdlet, "StoreDB::GetDBCopyStatus()");
-                    ICollection<PSObject> objects;
-                    objects = CmdletWrapper.Invoke(strCmdlet);
+                    ICollection<PSObject> objects = CmdletWrapper.Invoke(strCmdlet);
 
                     PSObject psObj=null;
                     foreach (PSObject obj in objects)
