@@ -200,7 +200,7 @@ namespace AlmeZo.SMEX.Utilities
         /// <summary>
         /// Gets the storage groups of this exchange server
         /// </summary>
-        /// <returns>the storage grounps of this exchange server</returns>
+        /// <returns>the storage groups of this exchange server</returns>
         public string GetStoreGroups()
         {
             string result = "";

@@ -34,7 +34,7 @@ namespace AlmeZo.SMEX.Utilities
         OtherRoleServer =           0x200,
         ProvisionedServer =         0x400,
 
-        // Aliaes Name
+        // Alias names
         EdgeServer              = GatewayServer,
         HubTransportServer      = BridgeheadServer,
         MassiveCluster          = UnifiedMessagingServer
@@ -61,7 +61,7 @@ namespace AlmeZo.SMEX.Utilities
         bool Open(string strExServerName);
 
         /// <summary>
-        /// GEt the name of the specified exchange server
+        /// Get the name of the specified exchange server
         /// </summary>
         /// <returns>The name of the specified exchange server</returns>
         string GetName();
@@ -75,31 +75,31 @@ namespace AlmeZo.SMEX.Utilities
         /// <summary>
         /// Get the store group of the specified exchange server
         /// </summary>
-        /// <returns>The storage groups of the specified exchange server, if any. The format is: storagegroup1\nstoragegroup2...</returns>
+        /// <returns>The storage groups of the specified exchange server, if any. The format is: storagegroup1;storagegroup2;</returns>
         string GetStoreGroups();
 
         /// <summary>
         /// Get the mailbox databases of the specified exchange server
         /// </summary>
-        /// <returns>The mailbox databases of the server, if any. The format is: mailboxdatabase1\nmailboxdatabase2...</returns>
+        /// <returns>The mailbox databases of the server, if any. The format is: mailboxdatabase1;mailboxdatabase2;</returns>
         string GetMailboxDBs();
 
         /// <summary>
         /// Get the public folder databases of the specified exchange server
         /// </summary>
-        /// <returns>The public folder databases of the server, if any. The format is: publicfolderdatabase1\npublicfolderdatabase2...</returns>
+        /// <returns>The public folder databases of the server, if any. The format is: publicfolderdatabase1;publicfolderdatabase2;</returns>
         string GetPublicFolderDBs();
 
         /// <summary>
-        /// Get the queue identifiter of the specified exchange server
+        /// Get the queue identifiers of the specified exchange server
         /// </summary>
-        /// <returns>The queue identifiers of the specified exchange server,if any. The format is: identifier1\nidentifier2</returns>
+        /// <returns>The queue identifiers of the specified exchange server,if any. The format is: identifier1;identifier2;</returns>
         string GetQueues();
 
         /// <summary>
-        /// Get the queue identifiters of the specified exchange server that has more messages of the specified value
+        /// Get the queue identifiers of the specified exchange server that has more messages of the specified value
         /// </summary>
-        /// <returns>The queue identifiers of the specified exchange server,if any. The format is: identifier1\nidentifier2</returns>
+        /// <returns>The queue identifiers of the specified exchange server,if any. The format is: identifier1;identifier2;</returns>
         string GetQueuesByGTCount(int count);
     }
 

@@ -10,8 +10,8 @@ namespace AlmeZo.SMEX.Utilities
 {
     /// <summary>
     /// SetupAction implementation.
-    /// In this implementation, we use the cmdlet to perform operations, so there should be a constructer to initialize the cmdlet wrapper,
-    /// and a deconstructer to uninitialize the cmdlet wrapper.
+    /// In this implementation, we use the cmdlet to perform operations, so there should be a constructor to initialize the cmdlet wrapper,
+    /// and a finaliser to uninitialize the cmdlet wrapper.
     /// Whether the initiation of the cmdlet wrapper succeed or not, we will set a flag. 
     /// Every methods will first check the flag, only true value goes ahead.
     /// </summary>
