@@ -442,7 +442,7 @@ namespace AlmeZo.SMEX.Utilities
                         if(ExchangeServer.GetExchangeVersion() == ExchangeVersion.Exchange2010)
                         {
                             //Change the default RPC Client Access to disable encryption. 
-                            strCmdLine = "Set-RpcClientAccess -Server \"" + PSArgument.Escape(sServerName) + "\"-EncryptionRequired:$false";
+                            strCmdLine = "Set-RpcClientAccess -Server \"" + PSArgument.Escape(sServerName) + "\" -EncryptionRequired:$false";
                             utilDebug.LogMsg("Executing command: " + strCmdLine, "SetupAction.cs");
                             CmdletWrapper.Invoke(strCmdLine);
 
@@ -730,7 +730,7 @@ namespace AlmeZo.SMEX.Utilities
                         utilDebug.LogMsg("Succeed to get CSA server:" + strCASServer, "SetupAction.cs");
 
                         //Change the RPC Client Access to non encryption required
-                        strCmdLine = "Set-RpcClientAccess -Server \"" + PSArgument.Escape(strCASServer) + "\"-EncryptionRequired:$false";
+                        strCmdLine = "Set-RpcClientAccess -Server \"" + PSArgument.Escape(strCASServer) + "\" -EncryptionRequired:$false";
                         utilDebug.LogMsg("Execute command: " + strCmdLine, "SetupAction.cs");
 
                         CmdletWrapper.Invoke(strCmdLine);
