@@ -62,11 +62,12 @@ namespace AlmeZo.SMEX.Utilities
                         // absence is taken to mean 2007.
                         RegistryKey regKey = registry.OpenSubKey("SOFTWARE\\Microsoft\\ExchangeServer\\v14");
                         if (regKey != null)
+                        {
                             m_iExchVersion = eExchVersion.MSFT_EXCH_2010;
+                            regKey.Close();
+                        }
                         else
                             m_iExchVersion = eExchVersion.MSFT_EXCH_2007;
-                        if (regKey != null)
-                            regKey.Close();
 
                         if (m_iExchVersion == eExchVersion.MSFT_EXCH_2010)
                             runspaceConfiguration.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.E2010", out snapInException);
